@@ -1,0 +1,12 @@
+namespace GuaranteeApparatus
+{
+    /// <summary>
+    /// Result of trying to give an apparatus a scan node.
+    /// </summary>
+    internal enum ScanNodeSupportOutcome
+    {
+        Failed,
+        AlreadyPresent,
+        Generated
+    }
+}
