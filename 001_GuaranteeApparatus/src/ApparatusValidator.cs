@@ -73,7 +73,8 @@ namespace GuaranteeApparatus
                             detection.ApparatusRoot,
                             context.GetRelativeDungeonPath(detection.ApparatusRoot),
                             string.IsNullOrWhiteSpace(detection.DisplayName) ? detection.ApparatusRoot.name : detection.DisplayName,
-                            detection.Reason);
+                            detection.Reason,
+                            score: 0);
 
                         ScanNodeSupportService.EnsureCustomScanSupport(context, customCandidate);
                         GuaranteeApparatusPlugin.Log.LogInfo("known custom apparatus detected");

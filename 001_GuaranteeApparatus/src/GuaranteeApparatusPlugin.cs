@@ -53,7 +53,7 @@ namespace GuaranteeApparatus
             FactoryFlowPatterns = Config.Bind("General", "FactoryFlowPatterns", "factory,facility,level1flow,level2flow", "Comma-separated flow name fragments treated as factory-like for diagnostics.");
 
             _harmony = new Harmony(PluginGuid);
-            _harmony.PatchAll(typeof(RoundManagerPatches));
+            _harmony.CreateClassProcessor(typeof(RoundManagerPatches)).Patch();
             Log.LogInfo("GuaranteeApparatus 1.0.0 loaded.");
         }
 

@@ -16,12 +16,14 @@ namespace GuaranteeApparatus
             GuaranteeApparatusPlugin.HasSpawnedFallbackThisRound = false;
             SafeRun("GenerateNewFloorPrefix/ScanNodeSupportService.EnsureMessagingReady", ScanNodeSupportService.EnsureMessagingReady);
             SafeRun("GenerateNewFloorPrefix/VanillaApparatusSetpieceService.EnsureMessagingReady", VanillaApparatusSetpieceService.EnsureMessagingReady);
+            SafeRun("GenerateNewFloorPrefix/VanillaApparatusRoomInjectionService.PrepareForFloorGeneration", () => VanillaApparatusRoomInjectionService.PrepareForFloorGeneration(__instance));
         }
 
         [HarmonyPatch(typeof(RoundManager), nameof(RoundManager.GeneratedFloorPostProcessing))]
         [HarmonyPostfix]
         private static void GeneratedFloorPostProcessingPostfix(RoundManager __instance)
         {
+            SafeRun("GeneratedFloorPostProcessing/VanillaApparatusRoomInjectionService.Cleanup", VanillaApparatusRoomInjectionService.Cleanup);
             SafeRun("GeneratedFloorPostProcessing/ScanNodeSupportService.EnsureMessagingReady", ScanNodeSupportService.EnsureMessagingReady);
             SafeRun("GeneratedFloorPostProcessing/ScanNodeSupportService.TryResolvePending", () => ScanNodeSupportService.TryResolvePending(__instance));
             SafeRun("GeneratedFloorPostProcessing/VanillaApparatusSetpieceService.EnsureMessagingReady", VanillaApparatusSetpieceService.EnsureMessagingReady);

@@ -79,7 +79,7 @@ namespace GetItOffMe {
             BindConfig();
             // Patches every HarmonyPatch class in this assembly under a Harmony id equal to the
             // plugin name.
-            Harmony.CreateAndPatchAll(Assembly.GetExecutingAssembly(), PluginInfo.PLUGIN_NAME);
+            new Harmony(PluginInfo.PLUGIN_NAME).PatchAll(Assembly.GetExecutingAssembly());
 
             SetValues();
 

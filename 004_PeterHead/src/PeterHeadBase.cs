@@ -48,7 +48,7 @@ namespace PeterHead
             LoadAssets();
 
             mls.LogInfo("PeterHead is awake");
-            Harmony.CreateAndPatchAll(Assembly.GetExecutingAssembly());
+            harmony.PatchAll(Assembly.GetExecutingAssembly());
         }
 		
 		private static void LoadAssets()
