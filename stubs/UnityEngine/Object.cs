@@ -87,7 +87,9 @@ namespace UnityEngine
 
         internal virtual bool InScene(bool includeInactive) => false;
 
-        internal virtual void DestroyNow()
+        internal virtual void DestroyNow() => MarkDestroyed();
+
+        internal void MarkDestroyed()
         {
             destroyed = true;
             Live.Remove(this);
@@ -240,9 +242,11 @@ namespace UnityEngine
                 child.gameObject.DestroyNow();
             }
 
-            foreach (Component component in components.ToArray())
+            // The components stay listed, so a destroyed component still leads to its object, as
+            // in the engine.
+            foreach (Component component in components)
             {
-                component.DestroyNow();
+                component.MarkDestroyed();
             }
 
             transform.parent?.children.Remove(transform);
