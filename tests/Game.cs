@@ -211,7 +211,10 @@ namespace Tests
             Round.GeneratedFloorPostProcessing();
         }
 
-        public LungProp[] Props() => Object.FindObjectsOfType<LungProp>();
+        /// <summary>
+        /// The apparatus props of the level, leaving out loose props of copied tiles.
+        /// </summary>
+        public LungProp[] Props() => Object.FindObjectsOfType<LungProp>().Where(prop => prop.itemProperties != null).ToArray();
 
         public LungProp PlaceApparatus(Vector3 position)
         {
