@@ -243,7 +243,6 @@ namespace GameNetcodeStuff
     public class PlayerControllerB : NetworkBehaviour
     {
         public int health = 100;
-        public bool isPlayerDead;
         public CauseOfDeath causeOfDeath;
 
         public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default)
@@ -251,7 +250,6 @@ namespace GameNetcodeStuff
             health = Math.Max(0, health - damageNumber);
             if (health == 0)
             {
-                isPlayerDead = true;
                 this.causeOfDeath = causeOfDeath;
             }
         }

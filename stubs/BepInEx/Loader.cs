@@ -33,7 +33,6 @@ namespace BepInEx.Logging
 
         public void Log(LogLevel level, object data) => Console.WriteLine($"[{level}: {SourceName}] {data}");
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogDebug(object data) => Log(LogLevel.Debug, data);
@@ -54,8 +53,6 @@ namespace BepInEx.Bootstrap
         private static readonly ManualLogSource Log = Logger.CreateLogSource("BepInEx");
 
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-
-        public static GameObject ManagerObject { get; private set; }
 
         /// <summary>
         /// Stand-in only: each public static class of a patcher DLL with TargetDLLs, Initialize and
@@ -110,12 +107,12 @@ namespace BepInEx.Bootstrap
                 PluginInfos[metadata.GUID] = new PluginInfo(metadata, type.Assembly.Location);
             }
 
-            ManagerObject = new GameObject("BepInEx_Manager");
-            UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
+            var manager = new GameObject("BepInEx_Manager");
+            UnityEngine.Object.DontDestroyOnLoad(manager);
             foreach (Type type in pluginTypes)
             {
                 Log.LogInfo($"Loading [{type.GetCustomAttribute<BepInPlugin>().Name}]");
-                ManagerObject.AddComponent(type);
+                manager.AddComponent(type);
             }
         }
 

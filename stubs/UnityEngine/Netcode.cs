@@ -40,23 +40,17 @@ namespace Unity.Netcode
 
         public bool IsServer { get; private set; }
 
-        public bool IsClient { get; private set; }
-
-        public ulong LocalClientId { get; private set; }
-
         public CustomMessagingManager CustomMessagingManager { get; private set; }
 
         public NetworkSpawnManager SpawnManager { get; private set; }
 
-        public bool StartHost() => Begin(true, ServerClientId);
+        public bool StartHost() => Begin(true);
 
-        public bool StartClient() => Begin(false, 1);
+        public bool StartClient() => Begin(false);
 
-        private bool Begin(bool isServer, ulong localClientId)
+        private bool Begin(bool isServer)
         {
             IsServer = isServer;
-            IsClient = true;
-            LocalClientId = localClientId;
             CustomMessagingManager = new CustomMessagingManager(this);
             SpawnManager = new NetworkSpawnManager();
             Singleton = this;

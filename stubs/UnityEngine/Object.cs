@@ -2,7 +2,6 @@
 // objects, components and transforms, plain but real: destroyed objects compare equal to null,
 // Instantiate deep-copies a hierarchy, Destroy takes effect at the end of the frame.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -358,7 +357,7 @@ namespace UnityEngine
     /// World position is the parent's world position plus the local position; rotation and scale
     /// are only stored.
     /// </summary>
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         [NonSerialized] private Transform _parent;
         [NonSerialized] internal readonly List<Transform> children = new List<Transform>();
@@ -430,7 +429,5 @@ namespace UnityEngine
 
             return false;
         }
-
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
     }
 }

@@ -16,8 +16,6 @@ namespace UnityEngine.SceneManagement
             _handle = handle;
         }
 
-        public string name => Names[_handle];
-
         public bool IsValid() => _handle != 0;
 
         public GameObject[] GetRootGameObjects()
