@@ -49,6 +49,17 @@ namespace Tests
             level.Round.GeneratedFloorPostProcessing();
             Assert.Contains("known custom apparatus detected", Game.Log.ToString());
             Assert.Equal("Known Custom Apparatus", level.Props().Single().GetComponent<ScanNodeProperties>().subText);
+
+            Game.Reset();
+            Game.With(Game.Office);
+            Game.With(Game.LevelLoader);
+            Game.Setting<bool>("VerboseLogging").Value = true;
+            DungeonFlow named = Level.Flow("Level1Flow", Level.EntranceRoom(), Level.StorageRoom());
+            Register(named, "Office Interiors", null);
+            level = new Level(named);
+            level.Play();
+            Assert.Contains("classification=KnownCustom", Game.Log.ToString());
+            Assert.Empty(level.Props());
         }
 
         [Fact]
