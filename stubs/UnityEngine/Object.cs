@@ -72,7 +72,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
         {
             T copy = Instantiate(original, parent);
-            Transform transform = copy as Transform ?? (copy as GameObject)?.transform ?? ((Component)(Object)copy).transform;
+            Transform transform = (copy as GameObject)?.transform ?? ((Component)(Object)copy).transform;
             transform.SetPositionAndRotation(position, rotation);
             return copy;
         }
