@@ -80,7 +80,7 @@ namespace Tests
         [Fact]
         public void LoggingFalseSilencesTheModsLines()
         {
-            var logging = (ConfigEntry<bool>)Traverse.Create(Game.PartType("GetItOffMe.GetItOffMeBase")).Field("LoggingEnabled").GetValue();
+            var logging = (ConfigEntry<bool>)Game.GetStatic("GetItOffMe.GetItOffMeBase", "LoggingEnabled");
             logging.Value = false;
             try
             {
@@ -105,6 +105,6 @@ namespace Tests
         private static MonoBehaviour[] Removers(CentipedeAI flea) =>
             flea.GetComponents<MonoBehaviour>().Where(b => b.GetType().Name == "CentipedeRemover").ToArray();
 
-        private static void Set(string setting, object value) => Traverse.Create(Game.PartType("GetItOffMe.GetItOffMeBase")).Field(setting).SetValue(value);
+        private static void Set(string setting, object value) => Game.SetStatic("GetItOffMe.GetItOffMeBase", setting, value);
     }
 }

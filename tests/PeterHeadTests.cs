@@ -19,7 +19,7 @@ namespace Tests
             Assert.Equal(new[] { "PeterWalk", "PeterKill", "PeterLaugh", "PeterLaugh0", "PeterLaugh1" }, new[] { "Walk", "Hit", "Laugh0", "Laugh1", "Laugh2" }.Select(clip => Static<AudioClip>(clip).name));
 
             string modDir = Static<string>("modDir");
-            Traverse.Create(Game.PartType("PeterHead.PeterHeadBase")).Field("modDir").SetValue(Path.Combine(Path.GetTempPath(), "no-bundle", "PeterHead.dll"));
+            Game.SetStatic("PeterHead.PeterHeadBase", "modDir", Path.Combine(Path.GetTempPath(), "no-bundle", "PeterHead.dll"));
             try
             {
                 Traverse.Create(Game.PartType("PeterHead.PeterHeadBase")).Method("LoadAssets").GetValue();
@@ -27,7 +27,7 @@ namespace Tests
             }
             finally
             {
-                Traverse.Create(Game.PartType("PeterHead.PeterHeadBase")).Field("modDir").SetValue(modDir);
+                Game.SetStatic("PeterHead.PeterHeadBase", "modDir", modDir);
                 Traverse.Create(Game.PartType("PeterHead.PeterHeadBase")).Method("LoadAssets").GetValue();
             }
         }
@@ -82,6 +82,6 @@ namespace Tests
             return springMan;
         }
 
-        private static T Static<T>(string field) => (T)Traverse.Create(Game.PartType("PeterHead.PeterHeadBase")).Field(field).GetValue();
+        private static T Static<T>(string field) => (T)Game.GetStatic("PeterHead.PeterHeadBase", field);
     }
 }

@@ -98,7 +98,6 @@ namespace BepInEx.Bootstrap
         {
             List<Type> pluginTypes = DllsUnder(Paths.PluginPath, SearchOption.AllDirectories)
                 .SelectMany(LoadTypes)
-                .ToList()
                 .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && !t.IsAbstract && t.GetCustomAttribute<BepInPlugin>() != null)
                 .ToList();
             foreach (Type type in pluginTypes)

@@ -1,6 +1,6 @@
 // Stand-in for the game engine (UnityEngine): behaviours, their lifecycle and the frame loop.
 // AddComponent runs Awake at once; each frame step runs Start once before the first Update, then
-// Update, LateUpdate, due Invoke callbacks and, last, the pending destroys.
+// Update, LateUpdate, due InvokeRepeating callbacks and, last, the pending destroys.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,8 +24,6 @@ namespace UnityEngine
         [NonSerialized] internal bool awoken;
         [NonSerialized] internal bool started;
         [NonSerialized] private readonly List<Invocation> _invocations = new List<Invocation>();
-
-        public void Invoke(string methodName, float time) => _invocations.Add(new Invocation(methodName, Time.time + time, -1f));
 
         public void InvokeRepeating(string methodName, float time, float repeatRate) =>
             _invocations.Add(new Invocation(methodName, Time.time + time, repeatRate));
@@ -51,15 +49,7 @@ namespace UnityEngine
                     continue;
                 }
 
-                if (invocation.RepeatRate < 0f)
-                {
-                    _invocations.Remove(invocation);
-                }
-                else
-                {
-                    invocation.NextTime += invocation.RepeatRate;
-                }
-
+                invocation.NextTime += invocation.RepeatRate;
                 Call(invocation.MethodName);
             }
         }
@@ -77,7 +67,7 @@ namespace UnityEngine
             }
             catch (TargetInvocationException e)
             {
-                Console.WriteLine($"[Error  : Unity Log] {e.InnerException}");
+                Console.WriteLine($"[Error: Unity] {e.InnerException}");
             }
         }
 
