@@ -84,7 +84,7 @@ namespace Tests
         }
 
         [Fact]
-        public void ScanNodeFromANonServerSenderIsIgnoredAndHandlersMoveToANewManager()
+        public void ScanNodeFromANonServerSenderIsIgnoredAndHandlersMoveToEachNewManagerOrSession()
         {
             (var sent, _, ulong networkId) = PlayHostRound();
             var scanNodes = sent.Where(m => m.Name == ScanNodeMessage).ToList();
@@ -103,6 +103,13 @@ namespace Tests
             Assert.Null(replicated.GetComponent<ScanNodeProperties>());
             Deliver(newClient, scanNodes, NetworkManager.ServerClientId);
             Assert.NotNull(replicated.GetComponent<ScanNodeProperties>());
+
+            newClient.StartClient();
+            level.Play();
+            LungProp rejoined = Replicate(level, newClient, networkId);
+            Deliver(newClient, sent, NetworkManager.ServerClientId);
+            Assert.NotNull(rejoined.GetComponent<ScanNodeProperties>());
+            Assert.NotNull(level.Round.mapPropsContainer.transform.Find("LungMachine(Clone)"));
         }
 
         /// <summary>

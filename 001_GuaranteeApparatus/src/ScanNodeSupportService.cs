@@ -15,13 +15,13 @@ namespace GuaranteeApparatus
 
         private static readonly List<ScanNodeDescriptor> PendingDescriptors = new List<ScanNodeDescriptor>();
 
-        private static NetworkManager _registeredManager;
+        private static CustomMessagingManager _registeredManager;
         private static bool _messageHandlerRegistered;
         private static GuaranteeApparatusPendingScanNodeResolver _resolver;
 
         /// <summary>
         /// Safe to call repeatedly; it returns early while no NetworkManager or messaging manager
-        /// exists and registers once per manager.
+        /// exists and registers once per messaging manager.
         /// </summary>
         public static void EnsureMessagingReady()
         {
@@ -35,22 +35,22 @@ namespace GuaranteeApparatus
                 return;
             }
 
-            // Registering is idempotent per NetworkManager instance; a new instance, such as after
-            // a restart, gets the handler moved to it.
-            if (ReferenceEquals(_registeredManager, networkManager) && _messageHandlerRegistered)
+            // Registering is idempotent per messaging manager; a new one, from a new NetworkManager
+            // or a new session on the same one, gets the handler moved to it.
+            if (ReferenceEquals(_registeredManager, networkManager.CustomMessagingManager) && _messageHandlerRegistered)
             {
                 return;
             }
 
             // The old manager's handler is dropped first so a stale instance does not keep calling
             // OnScanNodeMessageReceived.
-            if (_registeredManager != null && _messageHandlerRegistered && _registeredManager.CustomMessagingManager != null)
+            if (_registeredManager != null && _messageHandlerRegistered)
             {
-                _registeredManager.CustomMessagingManager.UnregisterNamedMessageHandler(MessageName);
+                _registeredManager.UnregisterNamedMessageHandler(MessageName);
             }
 
             networkManager.CustomMessagingManager.RegisterNamedMessageHandler(MessageName, OnScanNodeMessageReceived);
-            _registeredManager = networkManager;
+            _registeredManager = networkManager.CustomMessagingManager;
             _messageHandlerRegistered = true;
         }
 

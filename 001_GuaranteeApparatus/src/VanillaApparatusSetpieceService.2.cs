@@ -38,15 +38,16 @@ namespace GuaranteeApparatus
         /// </summary>
         private static readonly List<VanillaApparatusSetpieceDescriptor> PendingDescriptors = new List<VanillaApparatusSetpieceDescriptor>();
 
-        private static NetworkManager _registeredManager;
+        private static CustomMessagingManager _registeredManager;
         private static bool _messageHandlerRegistered;
         private static GuaranteeApparatusPendingSetpieceResolver _resolver;
         private static List<VanillaApparatusSetpieceTemplate> _cachedTemplates;
         private static bool _templateSearchComplete;
 
         /// <summary>
-        /// Safe to call repeatedly: it re-registers only when the NetworkManager singleton has
-        /// changed, first unregistering from the old one so no handler is left on a stale manager.
+        /// Safe to call repeatedly: it re-registers only when the messaging manager has changed (a
+        /// new NetworkManager singleton, or a new session on the same one), first unregistering
+        /// from the old one so no handler is left on a stale manager.
         /// </summary>
         public static void EnsureMessagingReady()
         {
@@ -60,18 +61,18 @@ namespace GuaranteeApparatus
                 return;
             }
 
-            if (ReferenceEquals(_registeredManager, networkManager) && _messageHandlerRegistered)
+            if (ReferenceEquals(_registeredManager, networkManager.CustomMessagingManager) && _messageHandlerRegistered)
             {
                 return;
             }
 
-            if (_registeredManager?.CustomMessagingManager != null && _messageHandlerRegistered)
+            if (_registeredManager != null && _messageHandlerRegistered)
             {
-                _registeredManager.CustomMessagingManager.UnregisterNamedMessageHandler(MessageName);
+                _registeredManager.UnregisterNamedMessageHandler(MessageName);
             }
 
             networkManager.CustomMessagingManager.RegisterNamedMessageHandler(MessageName, OnSetpieceMessageReceived);
-            _registeredManager = networkManager;
+            _registeredManager = networkManager.CustomMessagingManager;
             _messageHandlerRegistered = true;
         }
 
