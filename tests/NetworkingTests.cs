@@ -24,10 +24,10 @@ namespace Tests
             LungProp fallback = level.Props().Single();
 
             var machine = new FastBufferReader(Game.Host.CustomMessagingManager.SentMessages.Single(m => m.Name == MachineMessage).Data);
-            machine.ReadValueSafe(out string flow, true);
-            machine.ReadValueSafe(out string tile, true);
-            machine.ReadValueSafe(out string root, true);
-            machine.ReadValueSafe(out string dock, true);
+            machine.ReadValueSafe(out string flow);
+            machine.ReadValueSafe(out string tile);
+            machine.ReadValueSafe(out string root);
+            machine.ReadValueSafe(out string dock);
             machine.ReadValueSafe(out Vector3 position);
             Assert.Equal(("Level2Flow", "MachineRoom", "LungMachine", "LungApparatusTurnedOff"), (flow, tile, root, dock));
             Assert.Equal(fallback.transform.position, position);
@@ -35,9 +35,9 @@ namespace Tests
             var scanNode = new FastBufferReader(Game.Host.CustomMessagingManager.SentMessages.Single(m => m.Name == ScanNodeMessage).Data);
             scanNode.ReadValueSafe(out bool byNetworkId);
             scanNode.ReadValueSafe(out ulong networkId);
-            scanNode.ReadValueSafe(out string path, true);
-            scanNode.ReadValueSafe(out string header, true);
-            scanNode.ReadValueSafe(out string subText, true);
+            scanNode.ReadValueSafe(out string path);
+            scanNode.ReadValueSafe(out string header);
+            scanNode.ReadValueSafe(out string subText);
             scanNode.ReadValueSafe(out int minRange);
             scanNode.ReadValueSafe(out int maxRange);
             Assert.Equal((true, fallback.GetComponent<NetworkObject>().NetworkObjectId, "StorageRoom(Clone)/ScrapSpawn"), (byNetworkId, networkId, path));

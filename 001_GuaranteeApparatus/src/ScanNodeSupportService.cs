@@ -128,14 +128,14 @@ namespace GuaranteeApparatus
             {
                 return;
             }
-            // Fields must be read in exactly the order and with the same UTF-8 flag that
+            // Fields must be read in exactly the order and with the same string encoding that
             // SendDescriptorToAll writes them; adding, dropping or reordering a field on one side
             // corrupts every field after it.
             reader.ReadValueSafe(out bool useNetworkObjectLookup);
             reader.ReadValueSafe(out ulong networkObjectId);
-            reader.ReadValueSafe(out string relativeDungeonPath, true);
-            reader.ReadValueSafe(out string headerText, true);
-            reader.ReadValueSafe(out string subText, true);
+            reader.ReadValueSafe(out string relativeDungeonPath);
+            reader.ReadValueSafe(out string headerText);
+            reader.ReadValueSafe(out string subText);
             reader.ReadValueSafe(out int minRange);
             reader.ReadValueSafe(out int maxRange);
             reader.ReadValueSafe(out bool requiresLineOfSight);
@@ -179,9 +179,9 @@ namespace GuaranteeApparatus
                 writer.WriteValueSafe(useNetworkObjectLookup);
                 ulong networkObjectId = descriptor.NetworkObjectId;
                 writer.WriteValueSafe(networkObjectId);
-                writer.WriteValueSafe(descriptor.RelativeDungeonPath, true);
-                writer.WriteValueSafe(descriptor.HeaderText, true);
-                writer.WriteValueSafe(descriptor.SubText, true);
+                writer.WriteValueSafe(descriptor.RelativeDungeonPath);
+                writer.WriteValueSafe(descriptor.HeaderText);
+                writer.WriteValueSafe(descriptor.SubText);
                 int minRange = descriptor.MinRange;
                 writer.WriteValueSafe(minRange);
                 minRange = descriptor.MaxRange;

@@ -142,10 +142,10 @@ namespace GuaranteeApparatus
             string dockPath = string.Empty;
             Vector3 targetDockPosition = Vector3.zero;
             Quaternion rootRotation = Quaternion.identity;
-            reader.ReadValueSafe(out sourceFlowName, true);
-            reader.ReadValueSafe(out tilePrefabName, true);
-            reader.ReadValueSafe(out machineRootPath, true);
-            reader.ReadValueSafe(out dockPath, true);
+            reader.ReadValueSafe(out sourceFlowName);
+            reader.ReadValueSafe(out tilePrefabName);
+            reader.ReadValueSafe(out machineRootPath);
+            reader.ReadValueSafe(out dockPath);
             reader.ReadValueSafe(out targetDockPosition);
             reader.ReadValueSafe(out rootRotation);
 
@@ -179,10 +179,10 @@ namespace GuaranteeApparatus
             // that limit, or the write fails.
             using (FastBufferWriter writer = new FastBufferWriter(4096, Allocator.Temp, 4096))
             {
-                writer.WriteValueSafe(descriptor.SourceFlowName, true);
-                writer.WriteValueSafe(descriptor.TilePrefabName, true);
-                writer.WriteValueSafe(descriptor.MachineRootPath, true);
-                writer.WriteValueSafe(descriptor.DockPath, true);
+                writer.WriteValueSafe(descriptor.SourceFlowName);
+                writer.WriteValueSafe(descriptor.TilePrefabName);
+                writer.WriteValueSafe(descriptor.MachineRootPath);
+                writer.WriteValueSafe(descriptor.DockPath);
                 Vector3 targetDockPosition = descriptor.TargetDockPosition;
                 writer.WriteValueSafe(ref targetDockPosition);
                 Quaternion rootRotation = descriptor.RootRotation;
