@@ -555,7 +555,8 @@ namespace GuaranteeApparatus
 
         /// <summary>
         /// Searches both the subtree below the root (excluding the root itself) and the root's
-        /// siblings for off or disabled variant hints.
+        /// siblings for off or disabled variant hints; paths are read from below the root, so the
+        /// root's and its ancestors' names never count.
         /// </summary>
         private static bool TryFindVariantSignal(
             ValidationContext context,
@@ -614,7 +615,7 @@ namespace GuaranteeApparatus
                     usedEvidence,
                     relativePath,
                     "variantPath",
-                    relativePath,
+                    transform.IsChildOf(group.RootTransform) ? ApparatusValidator.GetRelativeTransformPath(transform, group.RootTransform) : transform.name,
                     VariantTokens,
                     "variant path");
 
