@@ -33,17 +33,24 @@ namespace Tests
             Set("SuffocationEnabled", false);
             Set("CentipedeRemovalChance", 0f);
             Set("RemovalInterval", 0.5f);
-            CentipedeAI flea = Flea(new GameObject("Player").AddComponent<PlayerControllerB>());
+            var player = new GameObject("Player").AddComponent<PlayerControllerB>();
+            CentipedeAI flea = Flea(player);
             EngineLoop.Run(3.1f);
             Assert.Equal(6, Game.Count(Game.Log.ToString(), "Player was unsuccessful in getting the snare flea off their head."));
             Assert.NotNull(flea.clingingToPlayer);
 
             Set("CentipedeRemovalChance", 1f);
+            Set("CentipedeDeathChance", 0f);
+            EngineLoop.Run(3f);
+            Assert.Null(flea.clingingToPlayer);
+            Assert.False(flea.isEnemyDead);
+
+            flea.clingingToPlayer = player;
             Set("CentipedeDeathChance", 1f);
             EngineLoop.Run(3f);
             Assert.Null(flea.clingingToPlayer);
             Assert.True(flea.isEnemyDead);
-            Assert.Equal(1, Game.Count(Game.Log.ToString(), "Stopped Calling AttemptCentipedeRemoval"));
+            Assert.Equal(2, Game.Count(Game.Log.ToString(), "Stopped Calling AttemptCentipedeRemoval"));
 
             Game.Reset();
             Set("SuffocationEnabled", false);
@@ -56,12 +63,13 @@ namespace Tests
         }
 
         [Fact]
-        public void SuffocationDealsTheConfiguredDamageWhenTheIntervalRunsOut()
+        public void SuffocationDealsTheConfiguredDamageWhenTheIntervalRunsOutAndTheHurtChanceHits()
         {
             Set("MechanicEnabled", false);
+            Set("SuffocationHurtChance", 1f);
             var player = new GameObject("Player").AddComponent<PlayerControllerB>();
             player.health = 30;
-            Flea(player);
+            var interval = Traverse.Create(Flea(player)).Field<float>("damagePlayerInterval");
             EngineLoop.Step();
             Assert.Equal(15, player.health);
             EngineLoop.Run(1.9f);
@@ -70,10 +78,19 @@ namespace Tests
             Assert.Equal(0, player.health);
             Assert.Equal(CauseOfDeath.Suffocation, player.causeOfDeath);
 
-            Set("SuffocationEnabled", false);
+            Set("SuffocationHurtChance", 0f);
             player.health = 30;
             EngineLoop.Run(3f);
             Assert.Equal(30, player.health);
+            Set("CustomHurtChance", false);
+            EngineLoop.Run(2f);
+            Assert.Equal(15, player.health);
+
+            Set("SuffocationEnabled", false);
+            float left = interval.Value;
+            EngineLoop.Run(3f);
+            Assert.Equal(15, player.health);
+            Assert.Equal(left, interval.Value);
             Assert.Contains("Suffocation is disabled. Damage is not going through.", Game.Log.ToString());
         }
 

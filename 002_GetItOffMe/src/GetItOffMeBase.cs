@@ -106,8 +106,8 @@ namespace GetItOffMe {
 
             ConfigSuffocationEnabled = Config.Bind<bool>("Suffocation Settings", "Enabled", true);
             ConfigCustomHurtChance = Config.Bind<bool>("Suffocation Settings", "Custom Hurt Chance", true);
-            // This chance is used only when Custom Hurt Chance is true, and even then both
-            // branches of the damage patch deal the same damage.
+            // This chance is used only when Custom Hurt Chance is true; otherwise every interval
+            // hurts.
             ConfigSuffocationHurtChance = Config.Bind<float>(
                     "Suffocation Settings",
                     "Suffocation Hurt Chance",

@@ -30,6 +30,8 @@ namespace UnityEngine
 
         public void CancelInvoke(string methodName) => _invocations.RemoveAll(invocation => invocation.MethodName == methodName);
 
+        public bool IsInvoking(string methodName) => _invocations.Any(invocation => invocation.MethodName == methodName);
+
         internal void RunAwake()
         {
             if (!awoken)

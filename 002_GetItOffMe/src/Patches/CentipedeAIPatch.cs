@@ -37,14 +37,14 @@ namespace GetItOffMe.Patches {
         // Patch to stop suffocating the players if the player has "suffocation" disabled
         // We can also modify how damaging the snare flea is
         [HarmonyPatch("DamagePlayerOnIntervals")]
-        [HarmonyPostfix]
-        public static void DamagePlayerOnIntervals_Postfix(ref CentipedeAI __instance) {
+        [HarmonyPrefix]
+        public static bool DamagePlayerOnIntervals_Prefix(ref CentipedeAI __instance) {
             // HAHAHA!! PLAYER'S IMMUNE TO NEVER ENDING SUFFOCATION FROM THE SNARE FLEA (sad bepis noise)
             if (!GetItOffMeBase.SuffocationEnabled) {
-                // Runs after the original method, so this return only skips the extra damage added
-                // here; it logs every frame the method runs.
+                // Runs before the original method, so returning false skips the game's own damage
+                // as well; it logs every frame the method runs.
                 GetItOffMeBase.logger.LogInfo("Suffocation is disabled. Damage is not going through.");
-                return;
+                return false;
             }
 
             // obtain the value 
@@ -56,8 +56,8 @@ namespace GetItOffMe.Patches {
                 if (UnityEngine.Random.value <= GetItOffMeBase.SuffocationHurtChance 
                         && GetItOffMeBase.CustomHurtChance) {
 
-                    // Damage here is added on top of whatever the original method already dealt
-                    // during this call.
+                    // The timer is reset below before the original method runs, so the game does
+                    // not deal its own damage on top of this.
                     __instance.clingingToPlayer.DamagePlayer(
                             GetItOffMeBase.SuffocationDamage,
                             true,
@@ -70,8 +70,8 @@ namespace GetItOffMe.Patches {
 
                     GetItOffMeBase.logger.LogInfo($"Player took {GetItOffMeBase.SuffocationDamage} damage.");
                 }
-                // player isn't luckly enough to dodge the damage.... 
-                else {
+                // without a custom hurt chance, every interval hurts.... 
+                else if (!GetItOffMeBase.CustomHurtChance) {
                     __instance.clingingToPlayer.DamagePlayer(
                             GetItOffMeBase.SuffocationDamage,
                             true,
@@ -88,6 +88,8 @@ namespace GetItOffMe.Patches {
                 // we wait for 2 seconds..... 
                 DamagePlayerInterval.SetValue(__instance, 2);
             }
+
+            return true;
 
         }
     }

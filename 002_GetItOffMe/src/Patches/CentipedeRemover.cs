@@ -26,6 +26,9 @@ namespace GetItOffMe.Patches {
             // Refreshed every frame, so an attempt always sees the cling state from at most one
             // frame earlier.
             if (centipede != null) IsClingingToPlayer = centipede.clingingToPlayer != null ? true : false;
+
+            // A flea that clings again after a removal gets its attempts back, one interval later.
+            if (IsClingingToPlayer && !IsInvoking("AttemptCentipedeRemoval")) Start();
         }
 
         private void AttemptCentipedeRemoval() {
@@ -49,8 +52,8 @@ namespace GetItOffMe.Patches {
                         GetItOffMeBase.logger.LogInfo("Player yoinked off the snare flea too hard, causing the snare flea to die.");
                     }
                     
-                    // After the first success, no more attempts are made, even if the same flea
-                    // clings again later.
+                    // After a success, no more attempts are made until the same flea clings again
+                    // and Update starts them anew.
                     CancelInvoke("AttemptCentipedeRemoval");
 
                     GetItOffMeBase.logger.LogInfo("Stopped Calling AttemptCentipedeRemoval because snare flea has already been removed.");
