@@ -31,7 +31,7 @@ namespace Tests
             AssertPatched(AccessTools.Method(typeof(RoundManager), "GenerateNewFloor"), "examplemaker.guaranteeapparatus", prefix: true);
             AssertPatched(AccessTools.Method(typeof(RoundManager), "GeneratedFloorPostProcessing"), "examplemaker.guaranteeapparatus", prefix: false);
             AssertPatched(AccessTools.Method(typeof(CentipedeAI), "Start"), "GetItOffMe", prefix: true);
-            AssertPatched(AccessTools.Method(typeof(CentipedeAI), "DamagePlayerOnIntervals"), "GetItOffMe", prefix: false);
+            AssertPatched(AccessTools.Method(typeof(CentipedeAI), "DamagePlayerOnIntervals"), "GetItOffMe", prefix: true);
             AssertPatched(AccessTools.Method(typeof(SpringManAI), "Update"), "RalriTra.PeterHead", prefix: false);
             AssertPatched(AccessTools.Method("Imperium.Core.Lifecycle.ObjectManager:FindObject"), "modmaker.imperiumsunfix", prefix: true);
 
