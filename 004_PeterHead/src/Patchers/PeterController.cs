@@ -29,8 +29,7 @@ namespace PeterHead.Patchers
 			try
 			{
                 PeterHeadBase.mls.LogInfo("Attempting to find spring man mesh");
-                // The loop stops at childCount-1, so the last child is never logged.
-                for(int i = 0;i < SpringAI.transform.childCount-1;i++)
+                for(int i = 0;i < SpringAI.transform.childCount;i++)
                 {
                     PeterHeadBase.mls.LogInfo("Index: " + i.ToString() + " Name: " + SpringAI.transform.GetChild(i).name);
                 }
