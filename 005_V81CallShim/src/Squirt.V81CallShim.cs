@@ -53,7 +53,7 @@ public static class Patcher
     {
         // The game's managed folder, BepInEx's folder and the plugin's own folder are searched so
         // references resolve when checking whether a member exists.
-        var resolver = new DefaultAssemblyResolver();
+        using var resolver = new DefaultAssemblyResolver();
         resolver.AddSearchDirectory(Paths.ManagedPath);
         resolver.AddSearchDirectory(Paths.BepInExAssemblyDirectory);
         resolver.AddSearchDirectory(Path.GetDirectoryName(path));
