@@ -10,11 +10,9 @@ namespace UnityEngine
 {
     public class Behaviour : Component
     {
-        private bool _enabled = true;
+        public bool enabled { get; set; } = true;
 
-        public bool enabled { get => _enabled; set => _enabled = value; }
-
-        public bool isActiveAndEnabled => _enabled && gameObject.activeInHierarchy;
+        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour

@@ -9,9 +9,7 @@ namespace UnityEngine
 {
     public class Renderer : Component
     {
-        private bool _enabled = true;
-
-        public bool enabled { get => _enabled; set => _enabled = value; }
+        public bool enabled { get; set; } = true;
     }
 
     public class MeshRenderer : Renderer
@@ -20,9 +18,7 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        private bool _enabled = true;
-
-        public bool enabled { get => _enabled; set => _enabled = value; }
+        public bool enabled { get; set; } = true;
 
         public bool isTrigger { get; set; }
     }

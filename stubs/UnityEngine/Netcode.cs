@@ -151,11 +151,11 @@ namespace Unity.Netcode
         public void WriteValueSafe(ulong value) => Put(BitConverter.GetBytes(value));
         public void WriteValueSafe(float value) => Put(BitConverter.GetBytes(value));
 
-        public void WriteValueSafe(string value, bool oneByteChars = false)
+        public void WriteValueSafe(string value)
         {
             value ??= string.Empty;
             WriteValueSafe(value.Length);
-            Put(oneByteChars ? Encoding.Latin1.GetBytes(value) : Encoding.Unicode.GetBytes(value));
+            Put(Encoding.Unicode.GetBytes(value));
         }
 
         public void WriteValueSafe(in Vector3 value)
@@ -207,11 +207,10 @@ namespace Unity.Netcode
         public void ReadValueSafe(out ulong value) => value = _reader.ReadUInt64();
         public void ReadValueSafe(out float value) => value = _reader.ReadSingle();
 
-        public void ReadValueSafe(out string value, bool oneByteChars = false)
+        public void ReadValueSafe(out string value)
         {
             ReadValueSafe(out int length);
-            byte[] bytes = _reader.ReadBytes(oneByteChars ? length : length * 2);
-            value = oneByteChars ? Encoding.Latin1.GetString(bytes) : Encoding.Unicode.GetString(bytes);
+            value = Encoding.Unicode.GetString(_reader.ReadBytes(length * 2));
         }
 
         public void ReadValueSafe(out Vector3 value) => value = new Vector3(_reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle());

@@ -362,9 +362,6 @@ namespace UnityEngine
         [NonSerialized] private Transform _parent;
         [NonSerialized] internal readonly List<Transform> children = new List<Transform>();
         private Vector3 _localPosition;
-        private Quaternion _rotation = Quaternion.identity;
-        private Quaternion _localRotation = Quaternion.identity;
-        private Vector3 _localScale = Vector3.one;
 
         public Transform parent { get => _parent; set => SetParent(value); }
 
@@ -380,11 +377,11 @@ namespace UnityEngine
             set => _localPosition = _parent == null ? value : value - _parent.position;
         }
 
-        public Quaternion rotation { get => _rotation; set => _rotation = value; }
+        public Quaternion rotation { get; set; } = Quaternion.identity;
 
-        public Quaternion localRotation { get => _localRotation; set => _localRotation = value; }
+        public Quaternion localRotation { get; set; } = Quaternion.identity;
 
-        public Vector3 localScale { get => _localScale; set => _localScale = value; }
+        public Vector3 localScale { get; set; } = Vector3.one;
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)
         {
